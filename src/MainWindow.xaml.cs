@@ -314,20 +314,20 @@ namespace MyVpnWindows
             try
             {
                 UpdatePromptOutcome outcome = await UpdatePromptFlow.RunAsync(
-                    check: () => ApiClient.CheckForUpdateOfferAsync(apiBaseUrl, _updateService),
-                    confirmInstall: offer => Dispatcher.InvokeAsync(() =>
+                    checkOffer: () => ApiClient.CheckForUpdateOfferAsync(apiBaseUrl, _updateService),
+                    askUserToUpdate: offer => Dispatcher.InvokeAsync(() =>
                     {
                         // Модалка апдейта всегда появляется поверх приложения.
                         RestoreFromTray();
                         return UpdatePromptWindow.Ask(this, offer);
                     }).Task,
-                    downloadAndInstall: async offer =>
+                    install: async offer =>
                     {
                         await Dispatcher.InvokeAsync(() => CoreInfoText.Text = LocalizationManager.T("update_downloading")).Task;
                         return await _updateService.DownloadVerifyAndLaunchAsync(offer).ConfigureAwait(false);
                     }).ConfigureAwait(false);
 
-                if (outcome == UpdatePromptOutcome.Failed)
+                if (outcome == UpdatePromptOutcome.UpdateFailed)
                 {
                     await Dispatcher.InvokeAsync(() =>
                     {
