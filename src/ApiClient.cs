@@ -308,7 +308,8 @@ namespace MyVpnWindows
 
         private async Task<ApiHttpResponse> SendOnceAsync(string baseUrl, HttpMethod method, string path, string token, string jsonBody, CancellationToken ct)
         {
-            using (var request = new HttpRequestMessage(method, baseUrl.Trim().TrimEnd('/') + path))
+            string root = baseUrl.Trim().TrimEnd('/');
+            using (var request = new HttpRequestMessage(method, root + path))
             {
                 if (!string.IsNullOrWhiteSpace(token))
                     request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.Trim());
@@ -317,7 +318,7 @@ namespace MyVpnWindows
                 using (HttpResponseMessage response = await Http.SendAsync(request, ct).ConfigureAwait(false))
                 {
                     string body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                    AnsweredBaseUrl = baseUrl;
+                    AnsweredBaseUrl = root;
                     return new ApiHttpResponse { StatusCode = (int)response.StatusCode, Body = body };
                 }
             }
