@@ -334,6 +334,7 @@ namespace MyVpnWindows
 
                 EmitLog(string.Format("Проверка доступности сервера {0}:{1}...", _currentVless.Address, _currentVless.Port));
                 bool serverReachable = await CheckServerReachableAsync(_currentVless.Address, _currentVless.Port).ConfigureAwait(false);
+                bool rotated = false;
                 if (!_userRequestedConnect)
                 {
                     return;
@@ -350,6 +351,7 @@ namespace MyVpnWindows
                         if (newConfig != null && !string.IsNullOrWhiteSpace(newConfig.Address))
                         {
                             _currentVless = newConfig;
+                            rotated = true;
                             serverReachable = await CheckServerReachableAsync(_currentVless.Address, _currentVless.Port).ConfigureAwait(false);
                         }
                     }
@@ -369,9 +371,9 @@ namespace MyVpnWindows
                     bool wasFailover = _inFailoverMode;
                     _inFailoverMode = false;
 
-                    // A core already running in normal mode is left alone. Only leaving failover
-                    // needs a restart.
-                    if (wasFailover)
+                    // A core already running in normal mode on the same server is left alone.
+                    // Leaving failover or a rotated server needs a restart.
+                    if (wasFailover || rotated)
                     {
                         EmitLog("Сервер снова доступен! Переключение маршрутизации обратно на VLESS (proxy).");
                         RestartSingBoxWithCurrentMode();

@@ -145,13 +145,6 @@ namespace MyVpnWindows
             };
 
             var rules = new List<Dictionary<string, object>>();
-            // Rule order matters. DNS hijacking comes first so queries are answered by the dns
-            // section before any routing rule can send them elsewhere.
-            rules.Add(new Dictionary<string, object>
-            {
-                ["protocol"] = new[] { "dns" },
-                ["action"] = "hijack-dns"
-            });
             // Rejecting UDP 443 blocks QUIC, so clients that try it fall back to TCP.
             rules.Add(new Dictionary<string, object>
             {
@@ -159,11 +152,19 @@ namespace MyVpnWindows
                 ["port"] = new[] { 443 },
                 ["action"] = "reject"
             });
-            // Sniffing must come before the domain and domain_suffix rules below. Without it,
-            // connections that arrive as bare IPs through the TUN would never match those rules.
+            // Sniffing must come before the dns and the domain and domain_suffix rules below.
+            // Without it, the protocol is unknown and connections that arrive as bare IPs through
+            // the TUN would never match those rules.
             rules.Add(new Dictionary<string, object>
             {
                 ["action"] = "sniff"
+            });
+            // Rule order matters. DNS hijacking comes right after sniffing so queries are answered
+            // by the dns section before any routing rule can send them elsewhere.
+            rules.Add(new Dictionary<string, object>
+            {
+                ["protocol"] = new[] { "dns" },
+                ["action"] = "hijack-dns"
             });
             // The core's own processes always go direct, so its connections never re-enter the
             // tunnel it creates.

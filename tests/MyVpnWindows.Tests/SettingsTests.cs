@@ -152,6 +152,9 @@ namespace MyVpnWindows.Tests
             Assert.Equal(new[] { "domain=cp.cloudflare.com" }, ProxyRules(config));
             var inbounds = ((IEnumerable)config["inbounds"]).Cast<Dictionary<string, object>>().Select(i => (string)i["type"]);
             Assert.Equal(new[] { "tun", "mixed" }, inbounds);
+            // The protocol is known only once sniffed, so DNS hijacking must come after the sniff.
+            var actions = ((IEnumerable)Route(config)["rules"]).Cast<Dictionary<string, object>>().Select(r => r["action"]).ToList();
+            Assert.True(actions.IndexOf("sniff") < actions.IndexOf("hijack-dns"));
         }
 
         [Fact]
