@@ -1323,7 +1323,7 @@ namespace MyVpnWindows
         /// RecoverSystemProxyIfNeeded has restored it. Callers therefore must not enable before
         /// that recovery has run.
         /// </summary>
-        public static void SetSystemProxy(bool enable, string proxyServer = "127.0.0.1:10808")
+        public static void SetSystemProxy(bool enable, string proxyServer = ProxyAddress)
         {
             lock (SystemProxySync)
             {

@@ -290,7 +290,7 @@ namespace MyVpnWindows
                     });
                 },
                 UpdatesDir = DefaultUpdatesDir,
-                CurrentVersionCode = 116
+                CurrentVersionCode = AppVersion.VersionCode
             };
         }
 

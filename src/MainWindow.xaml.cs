@@ -270,7 +270,7 @@ namespace MyVpnWindows
 
         private void UpdateCoreInfoText()
         {
-            CoreInfoText.Text = $"{LocalizationManager.T("core_active")} (Windows NT {_coreManager.DetectedOsMajorVersion}.x x64) | v{"1.1.6"}";
+            CoreInfoText.Text = $"{LocalizationManager.T("core_active")} (Windows NT {_coreManager.DetectedOsMajorVersion}.x x64) | v{AppVersion.VersionName}";
         }
 
         private void OpenLanguagePickerButton_Click(object sender, RoutedEventArgs e)
