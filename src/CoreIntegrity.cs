@@ -5,7 +5,7 @@ using System.IO;
 namespace MyVpnWindows
 {
     /// <summary>
-    /// [1.1.5] Целостность ядра (sing-box.exe, wintun.dll) перед запуском:
+    /// Целостность ядра (sing-box.exe, wintun.dll) перед запуском:
     /// эталонные SHA-256 лежат в core.sha256, зашитом в exe как ресурс.
     ///
     /// КЭШ ХЭШЕЙ. Ключ кэша — путь + длина + время записи: любое изменение

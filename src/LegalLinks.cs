@@ -6,7 +6,7 @@ using System.Linq;
 namespace MyVpnWindows
 {
     /// <summary>
-    /// [1.1.5] Ссылки на юридические страницы сайта.
+    /// Ссылки на юридические страницы сайта.
     /// Параметр ?lang выбирает языковую версию страницы.
     /// </summary>
     public static class LegalLinks
@@ -63,7 +63,7 @@ namespace MyVpnWindows
     }
 
     /// <summary>
-    /// [1.1.5] Реестр сторонних компонентов. Строки берутся из ключей локализации.
+    /// Реестр сторонних компонентов. Строки берутся из ключей локализации.
     /// </summary>
     public static class ThirdPartyComponents
     {
@@ -85,7 +85,7 @@ namespace MyVpnWindows
         }
     }
 
-    /// <summary>[1.1.5] Папка с лицензиями сторонних компонентов.</summary>
+    /// <summary>Папка с лицензиями сторонних компонентов.</summary>
     public static class LicensesFolder
     {
         public const string FolderName = "licenses";

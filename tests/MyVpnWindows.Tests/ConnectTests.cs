@@ -20,7 +20,7 @@ namespace MyVpnWindows.Tests
         private VlessConfig _current = SavedVless;
         private bool _subscriptionActive = true;
 
-        // The whole job as MainWindow runs it: fresh config applied, then connect with it.
+        // The whole flow as MainWindow runs it: fresh config applied, then connect with it.
         [Fact]
         public async Task Connect_WithFreshConfig_Starts()
         {

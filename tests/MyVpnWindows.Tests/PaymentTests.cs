@@ -21,7 +21,7 @@ namespace MyVpnWindows.Tests
             TestAppData.Isolate();
         }
 
-        // The whole job as MainWindow runs it: the gate lets one pay through, which creates the invoice.
+        // The whole flow as MainWindow runs it: the gate lets one pay through, which creates the invoice.
         [Fact]
         public async Task Pay_CreatesInvoiceThroughGate()
         {

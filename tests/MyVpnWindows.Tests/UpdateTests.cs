@@ -30,7 +30,7 @@ namespace MyVpnWindows.Tests
         private AuthenticodeResult _authenticode = AuthenticodeResult.Valid;
         private bool _keyConfigured = true;
 
-        // The whole job: offer checked, user agrees, installer downloaded, verified and launched.
+        // The whole flow: offer checked, user agrees, installer downloaded, verified and launched.
         [Fact]
         public async Task UpdateAtStart_ChecksDownloadsVerifiesAndLaunches()
         {
