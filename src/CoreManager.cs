@@ -619,8 +619,7 @@ namespace MyVpnWindows
                         // Связь с сервером есть, но работу тоннеля нужно подтвердить тест-запросом
                         // через свой прокси: только успешный ответ переводит в «Подключено».
                         UpdateStatus(VpnConnectionState.ConfiguringRoute, "status_route_setup");
-                        Process routeProc = proc;
-                        Task.Run(() => VerifyRouteAsync(routeProc, useTun));
+                        Task.Run(() => VerifyRouteAsync(proc, useTun));
                     }
                 }
 

@@ -460,8 +460,7 @@ namespace MyVpnWindows
                     priceString = priceVal;
                 }
 
-                bool isDedicated = plan.IsDedicatedIp;
-                string dedicatedLabel = isDedicated ? " [Dedicated IP]" : string.Empty;
+                string dedicatedLabel = plan.IsDedicatedIp ? " [Dedicated IP]" : string.Empty;
 
                 ListBoxItem item = new ListBoxItem
                 {
@@ -949,8 +948,7 @@ namespace MyVpnWindows
         {
             if (sender is Button btn && btn.Tag is string provider && !string.IsNullOrWhiteSpace(provider))
             {
-                string normalized = provider.Trim();
-                _selectedPaymentProvider = normalized.ToUpperInvariant();
+                _selectedPaymentProvider = provider.Trim().ToUpperInvariant();
 
                 SolidColorBrush activeBg = new SolidColorBrush(WpfColor.FromRgb(37, 99, 235));
                 SolidColorBrush activeBorder = new SolidColorBrush(WpfColor.FromRgb(59, 130, 246));

@@ -406,23 +406,22 @@ namespace MyVpnWindows
             if (System.Net.IPAddress.TryParse(value, out System.Net.IPAddress parsedIp))
             {
                 string suffix = parsedIp.AddressFamily == AddressFamily.InterNetworkV6 ? "/128" : "/32";
-                result.Add(parsedIp?.ToString() + suffix);
+                result.Add(parsedIp.ToString() + suffix);
                 return result;
             }
 
             try
             {
-                var resolved = System.Net.Dns.GetHostAddresses(value);
-                foreach (var ip in resolved)
+                foreach (var ip in System.Net.Dns.GetHostAddresses(value))
                 {
                     if (ip.AddressFamily == AddressFamily.InterNetwork)
                     {
-                        string cidr = ip?.ToString() + "/32";
+                        string cidr = ip.ToString() + "/32";
                         if (!result.Contains(cidr)) result.Add(cidr);
                     }
                     else if (ip.AddressFamily == AddressFamily.InterNetworkV6)
                     {
-                        string cidr = ip?.ToString() + "/128";
+                        string cidr = ip.ToString() + "/128";
                         if (!result.Contains(cidr)) result.Add(cidr);
                     }
                 }
